@@ -292,7 +292,7 @@ namespace Encryption.Chat
                 {
                     while ((str = stream.ReadLine()) != null)
                     {
-                        SendMessage(str);
+                        SendMessageEncrypt(str);
                     }
                     SendMessageEncrypt("exit11");
                 }
@@ -303,7 +303,7 @@ namespace Encryption.Chat
                 {
                     while ((str = stream.ReadLine()) != null)
                     {
-                        SendMessage(str);
+                        SendMessageEncrypt(str);
                     }
                     SendMessageEncrypt("exit11");
                 }
@@ -311,7 +311,7 @@ namespace Encryption.Chat
                 {
                     while ((str = stream.ReadLine()) != null)
                     {
-                        SendMessage(str);
+                        SendMessageEncrypt(str);
                     }
                     SendMessageEncrypt("exit11");
                 }
@@ -379,7 +379,7 @@ namespace Encryption.Chat
                 {
                     while ((str = stream.ReadLine()) != null)
                     {
-                        SendMessage(str);
+                        SendMessageEncrypt(str);
                     }
                     SendMessageEncrypt("exit11");
                 }
@@ -387,7 +387,7 @@ namespace Encryption.Chat
                 {
                     while ((str = stream.ReadLine()) != null)
                     {
-                        SendMessage(str);
+                        SendMessageEncrypt(str);
                     }
                     SendMessageEncrypt("exit11");
                 }
@@ -398,7 +398,7 @@ namespace Encryption.Chat
                 {
                     while ((str = stream.ReadLine()) != null)
                     {
-                        SendMessage(str);
+                        SendMessageEncrypt(str);
                     }
                     SendMessageEncrypt("exit11");
                 }
@@ -406,7 +406,7 @@ namespace Encryption.Chat
                 {
                     while ((str = stream.ReadLine()) != null)
                     {
-                        SendMessage(str);
+                        SendMessageEncrypt(str);
                     }
                     SendMessageEncrypt("exit11");
                 }

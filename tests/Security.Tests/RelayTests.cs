@@ -1,0 +1,84 @@
+extern alias Relay;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Relay::Encryption.Cipher;
+using Xunit;
+
+namespace Security.Tests
+{
+    public class RelayTests
+    {
+        // The test plays the server, starts the relay and connects to it as the client
+        private static Process Relay(string mode, out TcpClient client, out TcpClient server)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, Processes.FreePort());
+            listener.Start();
+            int port = Processes.FreePort();
+            Process relay = Processes.Start("EncryptionCipher.exe", mode + " " + port + " 127.0.0.1 " + ((IPEndPoint)listener.LocalEndpoint).Port);
+            Processes.WaitListening(port);
+            client = new TcpClient("127.0.0.1", port);
+            server = listener.AcceptTcpClient();
+            listener.Stop();
+            return relay;
+        }
+
+        [Theory]
+        [InlineData("-e")]
+        [InlineData("-d")]
+        public void RelayEncryptsItsSide(string mode)
+        {
+            TcpClient client, server;
+            Process relay = Relay(mode, out client, out server);
+            try
+            {
+                string clientHello = mode == "-d" ? Cipher.Encrypt("hello") : "hello";
+                string serverHello = mode == "-e" ? Cipher.Encrypt("hello") : "hello";
+                Processes.Writer(client).WriteLine(clientHello);
+                Assert.Equal(serverHello, Processes.Reader(server).ReadLine());
+                Processes.Writer(server).WriteLine(serverHello);
+                Assert.Equal(clientHello, Processes.Reader(client).ReadLine());
+            }
+            finally
+            {
+                Processes.End(relay);
+            }
+        }
+
+        [Fact]
+        public void ExitIsForwardedThenTheRelayClosesAndEnds()
+        {
+            TcpClient client, server;
+            Process relay = Relay("-e", out client, out server);
+            try
+            {
+                StreamReader fromServer = Processes.Reader(server);
+                Processes.Writer(client).WriteLine("exit");
+                Assert.Equal(Cipher.Encrypt("exit"), fromServer.ReadLine());
+                Assert.Null(fromServer.ReadLine());
+                Assert.Null(Processes.Reader(client).ReadLine());
+                Assert.True(relay.WaitForExit(10000));
+            }
+            finally
+            {
+                Processes.End(relay);
+            }
+        }
+
+        [Fact]
+        public void WithoutFourArgumentsTheRelayEndsAtOnce()
+        {
+            Process relay = Processes.Start("EncryptionCipher.exe", "-e 1");
+            try
+            {
+                Assert.True(relay.WaitForExit(10000));
+                Assert.Equal(".....", relay.StandardOutput.ReadToEnd().Trim());
+            }
+            finally
+            {
+                Processes.End(relay);
+            }
+        }
+    }
+}
