@@ -13,7 +13,7 @@ namespace Security.Tests
         // The test plays the server, starts the relay and connects to it as the client
         private static Process Relay(string mode, out TcpClient client, out TcpClient server)
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, Processes.FreePort());
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = Processes.FreePort();
             Process relay = Processes.Start("EncryptionCipher.exe", mode + " " + port + " 127.0.0.1 " + ((IPEndPoint)listener.LocalEndpoint).Port);
