@@ -18,7 +18,6 @@ namespace AccessControl.Node.Text
         public string Information
         {
             get { return information; }
-            set { information = value; }
         }
     }
 }

@@ -19,7 +19,6 @@ namespace AccessControl.Node.Text
         public int SecurityLevel
         {
             get { return securityLevel; }
-            set { securityLevel = value; }
         }
 
         // Writes the Data object to the stream
