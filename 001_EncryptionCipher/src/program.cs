@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.Sockets;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace Encryption.Cipher
@@ -65,14 +66,18 @@ namespace Encryption.Cipher
         private void ReceiveMessagesServer()
         {
             srReceiverServer = new StreamReader(tcpServer.GetStream());
-            while (connectedServer) { UpdateLogServer(srReceiverServer.ReadLine()); }
+            string message;
+            try { while (connectedServer && (message = srReceiverServer.ReadLine()) != null) { UpdateLogServer(message); } }
+            catch (Exception) when (!connectedServer) { return; }
             RunClosed();
         }
 
         private void ReceiveMessagesClient()
         {
             srReceiverClient = new StreamReader(tcpClient.GetStream());
-            while (connectedClient) { UpdateLogClient(srReceiverClient.ReadLine()); }
+            string message;
+            try { while (connectedClient && (message = srReceiverClient.ReadLine()) != null) { UpdateLogClient(message); } }
+            catch (Exception) when (!connectedClient) { return; }
             RunClosed();
         }
 
@@ -134,21 +139,24 @@ namespace Encryption.Cipher
             if (message.Equals("exit") || Cipher.Decrypt(message).Equals("exit")) CloseServerConnection();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void CloseClientConnection()
         {
             Console.WriteLine("Disconnected");
             connectedClient = false;
-            thrMessagingClient.Abort();
+            if (thrMessagingClient != Thread.CurrentThread) thrMessagingClient.Abort();
             swSenderClient.Close();
             srReceiverClient.Close();
             tcpClient.Close();
+            tlsClient.Stop();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void CloseServerConnection()
         {
             Console.WriteLine("Disconnected");
             connectedServer = false;
-            thrMessagingServer.Abort();
+            if (thrMessagingServer != Thread.CurrentThread) thrMessagingServer.Abort();
             swSenderServer.Close();
             tcpServer.Close();
         }
@@ -167,6 +175,7 @@ namespace Encryption.Cipher
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void RunClosed()
         {
             if (Encrypt == true && connectedClient == true)

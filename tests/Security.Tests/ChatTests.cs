@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading.Tasks;
+using Encryption.Cipher;
 using Xunit;
 using Chat = Encryption.Chat.Program;
 
@@ -42,9 +44,8 @@ namespace Security.Tests
             }
         }
 
-        // A server and a client joined on a free port run the transfer, each on its own thread, in a
-        // folder holding the book; every copy they write must hold the book's lines
-        private static void Transfer(Action<Chat, int> run, int copies)
+        // Runs the body in a fresh working folder that holds the book
+        private static void InBookFolder(Action body)
         {
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
@@ -52,6 +53,21 @@ namespace Security.Tests
             string home = Environment.CurrentDirectory;
             Environment.CurrentDirectory = folder;
             try
+            {
+                body();
+            }
+            finally
+            {
+                Environment.CurrentDirectory = home;
+                Directory.Delete(folder, true);
+            }
+        }
+
+        // A server and a client joined on a free port run the transfer, each on its own thread; every
+        // copy they write must hold the book's lines, without the end marker
+        private static void Transfer(Action<Chat, int> run, int copies)
+        {
+            InBookFolder(() =>
             {
                 int port = Processes.FreePort();
                 Chat server = new Chat(), client = new Chat();
@@ -62,15 +78,10 @@ namespace Security.Tests
                 Assert.True(Task.WaitAll(new[] { Task.Run(() => run(server, 1)), Task.Run(() => run(client, 2)) }, 10000));
                 server.CloseConnection();
                 client.CloseConnection();
-                string[] book = File.ReadAllLines("TheCountOfMonteCristo.txt").Where(l => l != "").Concat(new[] { "exit11" }).ToArray();
+                string[] book = File.ReadAllLines("TheCountOfMonteCristo.txt").Where(l => l != "").ToArray();
                 for (int i = 1; i <= copies; i++)
                     Assert.Equal(book, File.ReadAllLines("TheCountOfMonteCristo.txt_copy" + i + ".txt"));
-            }
-            finally
-            {
-                Environment.CurrentDirectory = home;
-                Directory.Delete(folder, true);
-            }
+            });
         }
 
         [Fact]
@@ -86,6 +97,32 @@ namespace Security.Tests
         {
             Transfer((p, tipo) => p.run1Encrypt(tipo), 3);
             Transfer((p, tipo) => p.run2Encrypt(tipo), 4);
+        }
+
+        // The peer sends one line and stops sending before the end marker: the receive must end
+        // with that line copied, and the transfer go on to send the book
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ReceiveEndsWhenThePeerStopsSendingEarly(bool encrypted)
+        {
+            InBookFolder(() =>
+            {
+                int port = Processes.FreePort();
+                Chat server = new Chat();
+                Task accept = Task.Run(() => server.ConnectAsServer(port.ToString()));
+                Processes.WaitListening(port);
+                TcpClient peer = new TcpClient("127.0.0.1", port);
+                accept.Wait();
+                Processes.Writer(peer).WriteLine(encrypted ? Cipher.Encrypt("early") : "early");
+                peer.Client.Shutdown(SocketShutdown.Send);
+                Task receive = Task.Run(() => { if (encrypted) server.run1Encrypt(1); else server.run1(1); });
+                bool ended = receive.Wait(10000);
+                server.CloseConnection();
+                peer.Close();
+                Assert.True(ended);
+                Assert.Equal(new[] { "early" }, File.ReadAllLines("TheCountOfMonteCristo.txt_copy1.txt"));
+            });
         }
     }
 }

@@ -59,6 +59,65 @@ namespace Security.Tests
                 Assert.Null(fromServer.ReadLine());
                 Assert.Null(Processes.Reader(client).ReadLine());
                 Assert.True(relay.WaitForExit(10000));
+                Assert.Equal(0, relay.ExitCode);
+            }
+            finally
+            {
+                Processes.End(relay);
+            }
+        }
+
+        // Relay -d and relay -e joined as in the chain; when the client or the server goes away without
+        // "exit", the end marker passes between the relays, the other side is closed and both relays end
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ChainedRelaysCloseWhenOneSideGoesAway(bool clientGoes)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int decryptPort = Processes.FreePort(), encryptPort = Processes.FreePort();
+            Process decrypt = Processes.Start("EncryptionCipher.exe", "-d " + decryptPort + " 127.0.0.1 " + ((IPEndPoint)listener.LocalEndpoint).Port);
+            Process encrypt = null;
+            try
+            {
+                Processes.WaitListening(decryptPort);
+                encrypt = Processes.Start("EncryptionCipher.exe", "-e " + encryptPort + " 127.0.0.1 " + decryptPort);
+                Processes.WaitListening(encryptPort);
+                TcpClient client = new TcpClient("127.0.0.1", encryptPort);
+                TcpClient server = listener.AcceptTcpClient();
+                Processes.Writer(client).WriteLine("hello");
+                Assert.Equal("hello", Processes.Reader(server).ReadLine());
+                (clientGoes ? client : server).Close();
+                StreamReader other = Processes.Reader(clientGoes ? server : client);
+                while (other.ReadLine() != null) { }
+                Assert.True(decrypt.WaitForExit(10000) && encrypt.WaitForExit(10000));
+                Assert.Equal(0, decrypt.ExitCode);
+                Assert.Equal(0, encrypt.ExitCode);
+            }
+            finally
+            {
+                listener.Stop();
+                foreach (Process process in new[] { encrypt, decrypt })
+                    if (process != null) Processes.End(process);
+            }
+        }
+
+        // Both sides going away at once: the two receive threads close the relay together, and it
+        // still ends cleanly
+        [Fact]
+        public void BothSidesGoingAwayAtOnceEndTheRelay()
+        {
+            TcpClient client, server;
+            Process relay = Relay("-d", out client, out server);
+            try
+            {
+                Processes.Writer(client).WriteLine(Cipher.Encrypt("hello"));
+                Assert.Equal("hello", Processes.Reader(server).ReadLine());
+                server.Close();
+                client.Close();
+                Assert.True(relay.WaitForExit(10000));
+                Assert.Equal(0, relay.ExitCode);
             }
             finally
             {

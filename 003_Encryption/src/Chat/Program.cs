@@ -66,9 +66,10 @@ namespace Encryption.Chat
             do {
                 srReceiver = GetSrReceiver();
                 String strReceiv = srReceiver.ReadLine();
-                if (String.Equals(strReceiv, "exit11"))
+                if (strReceiv == null || String.Equals(strReceiv, "exit11"))
                     teste = false;
-                swPegaOServer.WriteLine(strReceiv);
+                else
+                    swPegaOServer.WriteLine(strReceiv);
             } while (teste);
             swPegaOServer.Close();
         }
@@ -93,9 +94,10 @@ namespace Encryption.Chat
             Boolean teste = true;
             do {
                 srReceiver = GetSrReceiver();
-                string messDecrypt = Cipher.Cipher.Decrypt(srReceiver.ReadLine());
-                if (String.Equals(messDecrypt, "exit11")) teste = false;
-                swPegaOServer.WriteLine(messDecrypt);
+                string strReceiv = srReceiver.ReadLine();
+                string messDecrypt = strReceiv == null ? null : Cipher.Cipher.Decrypt(strReceiv);
+                if (messDecrypt == null || String.Equals(messDecrypt, "exit11")) teste = false;
+                else swPegaOServer.WriteLine(messDecrypt);
 
             } while (teste);
             swPegaOServer.Close();
