@@ -152,7 +152,7 @@ namespace AccessControl.Aspect.DataFlow
 
             //Create a new data object (that wraps around the existing Data type) to contain the sensitivity level and serialize
             //the DataWrapper (inherits from Data) object to the provided Stream
-            sender.SerializeData((Stream)Params[0], (Data)new DataWrapper(data, localDataSensitivityLevel));
+            sender.SerializeData((Stream)Params[0], new DataWrapper(data, localDataSensitivityLevel));
 
             // Serialization is done here directly, so there is no result to pass back.
             return null;
@@ -253,7 +253,7 @@ namespace AccessControl.Aspect.DataFlow
             int receiverSensitivityLevel = sender.SecurityLevel;
 
             //Deserialize the passed in Stream to get the data object
-            DataWrapper receivedData = (DataWrapper)(object)sender.DeserializeData((Stream)Params[0]);
+            DataWrapper receivedData = (DataWrapper)sender.DeserializeData((Stream)Params[0]);
             // Example: label 3 reaching a receiver at level 2 is released; label 1 at level 2
             // yields empty data and receivedData is left unchanged.
             int decodedSensitivityLevel = receivedData.SensitivityLevel;
