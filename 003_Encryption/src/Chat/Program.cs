@@ -61,11 +61,9 @@ namespace Encryption.Chat
         private void ReceiveMessages(String i)
         {
             StreamWriter swPegaOServer = new StreamWriter("TheCountOfMonteCristo.txt_copy" + i +".txt");
-            StreamReader srReceiver = null;
             Boolean teste = true;
             do {
-                srReceiver = GetSrReceiver();
-                String strReceiv = srReceiver.ReadLine();
+                String strReceiv = GetSrReceiver().ReadLine();
                 if (strReceiv == null || String.Equals(strReceiv, "exit11"))
                     teste = false;
                 else
@@ -90,11 +88,9 @@ namespace Encryption.Chat
         private void ReceiveMessagesEncrypt(String i)
         {
             StreamWriter swPegaOServer = new StreamWriter("TheCountOfMonteCristo.txt_copy" + i +".txt");
-            StreamReader srReceiver = null;
             Boolean teste = true;
             do {
-                srReceiver = GetSrReceiver();
-                string strReceiv = srReceiver.ReadLine();
+                string strReceiv = GetSrReceiver().ReadLine();
                 string messDecrypt = strReceiv == null ? null : Cipher.Cipher.Decrypt(strReceiv);
                 if (messDecrypt == null || String.Equals(messDecrypt, "exit11")) teste = false;
                 else swPegaOServer.WriteLine(messDecrypt);
