@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -49,7 +50,14 @@ namespace Security.Tests
 
         public static void End(Process process)
         {
-            if (!process.HasExited) process.Kill();
+            try
+            {
+                if (!process.HasExited) process.Kill();
+            }
+            catch (Exception e) when (e is Win32Exception || e is InvalidOperationException)
+            {
+                // it ended between the check and the kill
+            }
             process.WaitForExit();
         }
 
